@@ -61,7 +61,7 @@ public sealed class MainForm : Form
         _cameraPort = new NumericUpDown { Dock = DockStyle.Fill, Minimum = 1, Maximum = 65535, Value = 554 };
         _cameraUsername = new TextBox { Dock = DockStyle.Fill };
         _cameraPassword = new TextBox { Dock = DockStyle.Fill, UseSystemPasswordChar = true };
-        _cameraRtspPath = new TextBox { Dock = DockStyle.Fill, PlaceholderText = "cam/realmonitor?channel=1&subtype=0" };
+        _cameraRtspPath = new TextBox { Dock = DockStyle.Fill };
         _vendorHint = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList };
         _installFfmpegButton = new Button { Text = "Install FFmpeg Tools", AutoSize = true };
         _testCameraButton = new Button { Text = "Test Camera", AutoSize = true };
@@ -76,7 +76,7 @@ public sealed class MainForm : Form
         _stopPublishButton = new Button { Text = "Stop Publish", AutoSize = true };
         _approvalState = new Label { AutoSize = true, Text = "Approval: not submitted" };
         _publishState = new Label { AutoSize = true, Text = "Publish: idle" };
-        _log = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
+        _log = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Height = 90 };
 
         Text = $"LiveCam Remote Agent // {BuildStamp}";
         MinimumSize = new Size(1024, 760);
@@ -235,7 +235,7 @@ public sealed class MainForm : Form
     /// Each pair becomes one auto-sized row, with the label in the first column (34%) and the
     /// control in the second (66%). The order of the arguments sets the order of the rows.
     /// </summary>
-    private static Control BuildLabeledGrid(params (string Label, Control Control)[] items)
+    internal static Control BuildLabeledGrid(params (string Label, Control Control)[] items)
     {
         var grid = new TableLayoutPanel
         {
@@ -524,6 +524,7 @@ public sealed class MainForm : Form
             // The label is saved before PairAsync, so the label the user typed is kept even when
             // pairing then fails.
             _coordinator.UpdateSettings(settings => settings.AgentLabel = dialog.AgentLabel);
+            _agentLabel.Text = dialog.AgentLabel;
             var response = await _coordinator.PairAsync(dialog.PairingCode.Trim(), cancellationToken);
             UpdatePairingStatus();
             _approvalState.Text = $"Approval: paired as {response.Agent.AgentLabel}";

@@ -150,49 +150,42 @@ public sealed class AgentCoordinator : IAsyncDisposable
         var cancellationToken = _heartbeatCts.Token;
         _heartbeatTask = Task.Run(async () =>
         {
-            var timer = new PeriodicTimer(TimeSpan.FromSeconds(intervalSeconds));
-            try
+            while (true)
             {
-                while (await timer.WaitForNextTickAsync(cancellationToken))
+                await Task.Delay(TimeSpan.FromSeconds(intervalSeconds), cancellationToken);
+                try
                 {
-                    try
+                    var publishState = _publishSupervisor.IsPublishing ? "publishing" : Settings.ManualPublishPaused ? "manual_paused" : "approved_idle";
+                    var status = _publishSupervisor.IsPublishing ? "publishing" : Settings.ManualPublishPaused ? "paused" : "approved_idle";
+                    var (request, _) = await _apiClient.SendHeartbeatAsync(Settings, status, publishState, null, cancellationToken);
+                    var refreshedRequestId = request?.Id;
+                    if (!string.IsNullOrEmpty(refreshedRequestId))
                     {
-                        var publishState = _publishSupervisor.IsPublishing ? "publishing" : Settings.ManualPublishPaused ? "manual_paused" : "approved_idle";
-                        var status = _publishSupervisor.IsPublishing ? "publishing" : Settings.ManualPublishPaused ? "paused" : "approved_idle";
-                        var (request, _) = await _apiClient.SendHeartbeatAsync(Settings, status, publishState, null, cancellationToken);
-                        var refreshedRequestId = request?.Id;
-                        if (!string.IsNullOrEmpty(refreshedRequestId))
-                        {
-                            Settings.ShareRequestId = refreshedRequestId;
-                            _stateStore.Save(Settings);
-                        }
-                        else if (request is null && !string.IsNullOrWhiteSpace(Settings.ShareRequestId))
-                        {
-                            Settings.ShareRequestId = null;
-                            _stateStore.Save(Settings);
-                        }
+                        Settings.ShareRequestId = refreshedRequestId;
+                        _stateStore.Save(Settings);
+                    }
+                    else if (request is null && !string.IsNullOrWhiteSpace(Settings.ShareRequestId))
+                    {
+                        Settings.ShareRequestId = null;
+                        _stateStore.Save(Settings);
+                    }
 
-                        if (!_publishSupervisor.IsPublishing && !Settings.ManualPublishPaused)
+                    if (!_publishSupervisor.IsPublishing && !Settings.ManualPublishPaused)
+                    {
+                        if (request?.ReviewStatus == "approved")
                         {
-                            if (request?.ReviewStatus == "approved")
-                            {
-                                await TryAutoStartPublishingAsync(cancellationToken);
-                            }
+                            await TryAutoStartPublishingAsync(cancellationToken);
                         }
-                    }
-                    catch (OperationCanceledException)
-                    {
-                        return;
-                    }
-                    catch (Exception ex)
-                    {
-                        OnStatusChanged($"Heartbeat warning: {ex.Message}");
                     }
                 }
-            }
-            finally
-            {
-                timer.Dispose();
+                catch (OperationCanceledException)
+                {
+                    return;
+                }
+                catch (Exception ex)
+                {
+                    OnStatusChanged($"Heartbeat warning: {ex.Message}");
+                }
             }
         }, cancellationToken);
     }

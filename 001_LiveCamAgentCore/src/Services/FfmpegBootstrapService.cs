@@ -31,12 +31,12 @@ public sealed class FfmpegBootstrapService
             using (var response = await DownloadClient.GetAsync(ffmpegUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
             {
                 response.EnsureSuccessStatusCode();
-                await using var fileStream = File.Create(zipPath);
-                await using var responseStream = await response.Content.ReadAsStreamAsync(cancellationToken);
+                using var fileStream = File.Create(zipPath);
+                using var responseStream = await response.Content.ReadAsStreamAsync(cancellationToken);
                 await responseStream.CopyToAsync(fileStream, cancellationToken);
             }
 
-            ZipFile.ExtractToDirectory(zipPath, extractRoot, overwriteFiles: true);
+            ZipFile.ExtractToDirectory(zipPath, extractRoot);
 
             var ffmpegSource = Directory.GetFiles(extractRoot, "ffmpeg.exe", SearchOption.AllDirectories).FirstOrDefault();
             var ffprobeSource = Directory.GetFiles(extractRoot, "ffprobe.exe", SearchOption.AllDirectories).FirstOrDefault();

@@ -105,7 +105,7 @@ public sealed class OnvifDiscoveryService
                 .FirstOrDefault(node => node.Name.LocalName == "XAddrs")?.Value;
             var firstServiceUrl = string.IsNullOrWhiteSpace(xaddrs)
                 ? null
-                : xaddrs.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).FirstOrDefault();
+                : xaddrs.Split(' ').Select(entry => entry.Trim()).FirstOrDefault(entry => entry.Length > 0);
             var host = firstServiceUrl is null
                 ? remoteEndPoint.Address.ToString()
                 : new Uri(firstServiceUrl).Host;

@@ -108,7 +108,7 @@ public sealed class RtspProbeService
         }
 
         var pathValue = Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
-        foreach (var segment in pathValue.Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var segment in pathValue.Split(Path.PathSeparator).Select(entry => entry.Trim()).Where(entry => entry.Length > 0))
         {
             var candidate = Path.Combine(segment, fileName);
             if (File.Exists(candidate))

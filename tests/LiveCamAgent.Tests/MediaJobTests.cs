@@ -9,6 +9,7 @@ public sealed class MediaJobTests : IDisposable
 
     public MediaJobTests()
     {
+        Environment.SetEnvironmentVariable("LIVECAM_AGENT_FFMPEG_URL", _bundle.Url + "/ffmpeg-release-essentials.zip");
         if (Directory.Exists(FfmpegBootstrapService.ToolsRoot))
         {
             Directory.Delete(FfmpegBootstrapService.ToolsRoot, recursive: true);
@@ -18,7 +19,6 @@ public sealed class MediaJobTests : IDisposable
     [Fact]
     public async Task Install_copies_both_tools_into_a_fresh_folder_and_downloads_nothing_once_they_are_there()
     {
-        Environment.SetEnvironmentVariable("LIVECAM_AGENT_FFMPEG_URL", _bundle.Url + "/ffmpeg-release-essentials.zip");
         var tools = await new FfmpegBootstrapService().EnsureInstalledAsync(CancellationToken.None);
         Assert.True(File.Exists(Path.Combine(tools, "ffmpeg.exe")));
         Assert.True(File.Exists(Path.Combine(tools, "ffprobe.exe")));
@@ -41,7 +41,6 @@ public sealed class MediaJobTests : IDisposable
     public async Task Test_camera_passes_on_the_stream_and_fails_with_ffprobes_error_on_a_wrong_path()
     {
         using var camera = new StandIn("camera.py", "--path", "live", "--user", "admin", "--password", "p@ss");
-        Environment.SetEnvironmentVariable("LIVECAM_AGENT_FFMPEG_URL", _bundle.Url + "/ffmpeg-release-essentials.zip");
         await using var coordinator = StandIn.NewCoordinator("http://127.0.0.1:1");
         coordinator.UpdateSettings(settings => settings.Camera = new CameraConnectionSettings
         {

@@ -1,7 +1,8 @@
 #!/usr/bin/python3
 """Stand-in for an IP camera, a device that is not rebuilt: an RTSP test stream served with
-GStreamer's RTSP server (optionally behind a user and password that it checks), and a WS-Discovery
-responder that answers a Probe to 239.255.255.250:3702 with a ProbeMatch, by unicast to the
+GStreamer's RTSP server (optionally behind a user and password that it checks, and with as many
+silent audio streams beside the video as --audio-streams asks for), and a WS-Discovery responder
+that answers a Probe to 239.255.255.250:3702 with a ProbeMatch, by unicast to the
 sender, whose XAddrs name its ONVIF device service on loopback (--no-xaddrs leaves them out).
 Needs Debian's python3-gi, gir1.2-gst-rtsp-server-1.0 and gstreamer1.0-plugins-base/good/ugly."""
 import argparse
@@ -19,7 +20,8 @@ from gi.repository import GLib, Gst, GstRtspServer  # noqa: E402
 
 DISCOVERY_GROUP, DISCOVERY_PORT = "239.255.255.250", 3702
 PIPELINE = ("( videotestsrc is-live=true pattern=ball ! video/x-raw,width=320,height=240,framerate=15/1"
-            " ! x264enc tune=zerolatency speed-preset=ultrafast key-int-max=15 ! rtph264pay name=pay0 pt=96 )")
+            " ! x264enc tune=zerolatency speed-preset=ultrafast key-int-max=15 ! rtph264pay name=pay0 pt=96{audio} )")
+AUDIO_STREAM = " audiotestsrc is-live=true wave=silence ! audio/x-raw,rate=8000,channels=1 ! rtpL16pay name=pay{index} pt=97"
 PROBE_MATCH = """<?xml version="1.0" encoding="UTF-8"?>
 <e:Envelope xmlns:e="http://www.w3.org/2003/05/soap-envelope" xmlns:w="http://schemas.xmlsoap.org/ws/2004/08/addressing" xmlns:d="http://schemas.xmlsoap.org/ws/2005/04/discovery" xmlns:dn="http://www.onvif.org/ver10/network/wsdl">
   <e:Header>
@@ -45,7 +47,8 @@ def serve_rtsp(args):
     server.set_address(args.host)
     server.set_service(str(args.port))
     factory = GstRtspServer.RTSPMediaFactory()
-    factory.set_launch(PIPELINE)
+    factory.set_launch(PIPELINE.format(audio="".join(AUDIO_STREAM.format(index=index)
+                                                     for index in range(1, args.audio_streams + 1))))
     factory.set_shared(True)
     if args.user:
         auth = GstRtspServer.RTSPAuth()
@@ -95,6 +98,7 @@ def main():
     parser.add_argument("--password", default="")
     parser.add_argument("--onvif-port", type=int, default=8000, help="port named in XAddrs")
     parser.add_argument("--no-xaddrs", action="store_true")
+    parser.add_argument("--audio-streams", type=int, default=0, help="silent audio streams beside the video")
     args = parser.parse_args()
     Gst.init(None)
     serve_rtsp(args)

@@ -89,7 +89,19 @@ public sealed class MainForm : Form
             new RtspProbeService(),
             new PublishSessionSupervisor(),
             _ffmpegBootstrap);
-        _coordinator.StatusChanged += (_, message) => AppendLog(message);
+        // Status also comes from heartbeat and ffmpeg threads, so those lines are handed to the UI
+        // thread before they touch the log box.
+        _coordinator.StatusChanged += (_, message) =>
+        {
+            if (InvokeRequired)
+            {
+                BeginInvoke(new Action(() => AppendLog(message)));
+            }
+            else
+            {
+                AppendLog(message);
+            }
+        };
 
         _vendorHint.Items.AddRange(new object[] { "generic", "amcrest", "hikvision", "dahua", "reolink" });
         _vendorHint.SelectedIndex = 0;

@@ -38,7 +38,7 @@ public sealed class MediaJobTests : IDisposable
     }
 
     [Fact]
-    public async Task Test_camera_passes_on_the_stream_and_fails_with_ffprobes_error_on_a_wrong_path()
+    public async Task Test_camera_passes_with_one_or_many_streams_and_fails_with_ffprobes_error_on_a_wrong_path()
     {
         using var camera = new StandIn("camera.py", "--path", "live", "--user", "admin", "--password", "p@ss");
         await using var coordinator = StandIn.NewCoordinator("http://127.0.0.1:1");
@@ -55,6 +55,13 @@ public sealed class MediaJobTests : IDisposable
         var failed = await coordinator.TestCameraAsync(CancellationToken.None);
         Assert.False(failed.Success);
         Assert.Contains("404 Not Found", failed.Message);
+
+        // Eighty streams list some 74 KB, more than the pipe holds while nothing reads it.
+        using var manyStreams = new StandIn("camera.py", "--path", "live", "--audio-streams", "80");
+        coordinator.UpdateSettings(settings => settings.Camera = new CameraConnectionSettings { Host = "127.0.0.1", Port = manyStreams.Port, RtspPath = "live" });
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        var many = await coordinator.TestCameraAsync(timeout.Token);
+        Assert.True(many.Success, many.Message);
     }
 
     public void Dispose() => _bundle.Dispose();

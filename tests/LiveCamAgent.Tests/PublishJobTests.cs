@@ -53,6 +53,25 @@ public sealed class PublishJobTests : IDisposable
     }
 
     [Fact]
+    public async Task Cancel_while_a_start_waits_on_its_host_leaves_no_ffmpeg_publishing()
+    {
+        using var site = Site("127.0.0.1");
+        await using var coordinator = await site.PairAndSubmitAsync(Camera);
+        site.Review($"/review/share-requests/{coordinator.Settings.ShareRequestId}/approve");
+        using var cancel = new CancellationTokenSource();
+        coordinator.StatusChanged += (_, message) =>
+        {
+            if (message.StartsWith("Attempting SRT publish to "))
+            {
+                cancel.CancelAfter(1000);
+            }
+        };
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => coordinator.StartPublishingAsync(cancel.Token));
+        StandIn.WaitFor(() => !CallerRunning(), seconds: 3);
+    }
+
+    [Fact]
     public async Task Closing_stops_ffmpeg_and_the_heartbeat_of_the_next_start_resumes_publishing()
     {
         using var site = Site("127.0.0.1");

@@ -78,6 +78,12 @@ public sealed class PublishSessionSupervisor
                 failures.Add($"{host}: {exception.Message}".Trim());
                 DisposePublishProcess();
             }
+            catch (OperationCanceledException)
+            {
+                // A cancelled start leaves no ffmpeg publishing behind.
+                Stop();
+                throw;
+            }
         }
 
         var aggregated = failures.Count == 0
@@ -166,14 +172,20 @@ public sealed class PublishSessionSupervisor
             startInfo.ArgumentList.Add(argument);
         }
 
-        _publishProcess = Process.Start(startInfo) ?? throw new InvalidOperationException("Unable to start ffmpeg publish process.");
+        var process = Process.Start(startInfo) ?? throw new InvalidOperationException("Unable to start ffmpeg publish process.");
+        _publishProcess = process;
         _publishProcess.OutputDataReceived += (_, eventArgs) => AppendOutput(eventArgs.Data);
         _publishProcess.ErrorDataReceived += (_, eventArgs) => AppendOutput(eventArgs.Data);
-        // Reads through the field, which may already be null after disposal, hence the
-        // null-conditional access.
-        _publishProcess.Exited += (_, _) => OnStatusChanged(_publishProcess?.ExitCode == 0
-            ? "Publish process exited normally."
-            : $"Publish process exited with code {_publishProcess?.ExitCode}. {GetRecentOutputSummary()}".Trim());
+        // The exit code is read only while this process is still the field's: a late event may find
+        // the field already holding the next host's process, or this one disposed, and then no code
+        // is shown.
+        _publishProcess.Exited += (_, _) =>
+        {
+            int? exitCode = ReferenceEquals(process, _publishProcess) ? process.ExitCode : null;
+            OnStatusChanged(exitCode == 0
+                ? "Publish process exited normally."
+                : $"Publish process exited with code {exitCode}. {GetRecentOutputSummary()}".Trim());
+        };
         // Exited is only raised once this is set; reading starts after handlers are attached so no
         // early lines are missed.
         _publishProcess.EnableRaisingEvents = true;
@@ -235,8 +247,8 @@ public sealed class PublishSessionSupervisor
         var output = await process.StandardOutput.ReadToEndAsync(cancellationToken);
         var error = await process.StandardError.ReadToEndAsync(cancellationToken);
         var combined = $"{output}\n{error}";
-        // Loose substring check: any mention of "srt" in either stream counts as support.
-        if (!combined.Contains("srt", StringComparison.OrdinalIgnoreCase))
+        // Only a line naming the srt protocol itself counts as support; srtp does not.
+        if (!combined.Split('\n').Any(line => line.Trim().Equals("srt", StringComparison.OrdinalIgnoreCase)))
         {
             throw new InvalidOperationException("Installed FFmpeg build does not support SRT publishing.");
         }

@@ -65,9 +65,13 @@ public sealed class RtspProbeService
             }
         });
 
+        // Both streams are read while ffprobe runs, so a listing larger than the pipe buffer
+        // cannot block it before it exits.
+        var stdoutTask = process.StandardOutput.ReadToEndAsync(cancellationToken);
+        var stderrTask = process.StandardError.ReadToEndAsync(cancellationToken);
         await process.WaitForExitAsync(cancellationToken);
-        var stdout = await process.StandardOutput.ReadToEndAsync(cancellationToken);
-        var stderr = await process.StandardError.ReadToEndAsync(cancellationToken);
+        var stdout = await stdoutTask;
+        var stderr = await stderrTask;
 
         // A zero exit with no stream listing is still treated as failure, since no stream was
         // found.

@@ -45,7 +45,7 @@ public sealed class AgentCoordinator : IAsyncDisposable
             Settings.SiteBaseUrl,
             pairingCode,
             Settings.AgentLabel,
-            "0.1.0",
+            ThisAssembly.Version,
             cancellationToken);
 
         Settings.AgentId = response.Agent.Id;

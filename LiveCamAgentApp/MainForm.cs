@@ -389,24 +389,22 @@ public sealed class MainForm : Form
         _refreshApprovalButton.Click += async (_, _) => await RunBusyAsync(async token =>
         {
             EnsurePaired();
-            var (request, publish) = await _coordinator.RefreshApprovalAsync(token);
+            var (request, session) = await _coordinator.RefreshApprovalAsync(token);
             _approvalState.Text = request is null
                 ? "Approval: not submitted"
                 : $"Approval: {request.ReviewStatus} / {request.PublishState}";
-            // Publish may be null, so the check is "== true" to treat a null result as not
+            // The session may be null, so the check is "== true" to treat a null result as not
             // allowed.
-            if (publish?.Allowed == true)
+            if (session?.Allowed == true)
             {
-                AppendLog($"Publish session ready on {publish.Ingest.Host}:{publish.Ingest.Port}.");
+                AppendLog($"Publish session ready on {session.Ingest.Host}:{session.Ingest.Port}.");
             }
         });
         _startPublishButton.Click += async (_, _) => await RunBusyAsync(async token =>
         {
             EnsurePaired();
-            // The value returned is the FFmpeg install directory and not an ingest address. It is
-            // only logged.
-            var ingest = await _ffmpegBootstrap.EnsureInstalledAsync(token);
-            AppendLog($"Using FFmpeg tools from {ingest}");
+            var installDir = await _ffmpegBootstrap.EnsureInstalledAsync(token);
+            AppendLog($"Using FFmpeg tools from {installDir}");
             ApplyFormToSettings();
             var publishUrl = await _coordinator.StartPublishingAsync(token);
             _publishState.Text = "Publish: live";

@@ -109,9 +109,9 @@ public sealed class AgentCoordinator : IAsyncDisposable
         Interlocked.Increment(ref _publishIntentVersion);
         Settings.ManualPublishPaused = false;
         _stateStore.Save(Settings);
-        var startedAt = await _publishSupervisor.StartAsync(Settings.Camera, session.Ingest, cancellationToken);
+        var outputUrl = await _publishSupervisor.StartAsync(Settings.Camera, session.Ingest, cancellationToken);
         OnStatusChanged("Publishing started.");
-        return startedAt;
+        return outputUrl;
     }
 
     public void StopPublishing()

@@ -110,7 +110,7 @@ public sealed class MainForm : Form
         LoadSettings();
         WireEvents();
         // The heartbeat loop only starts for an agent that is already paired. This runs after
-        // LoadSettings, so it uses the stored token. The argument is 30.
+        // LoadSettings, so it uses the stored token.
         if (!string.IsNullOrWhiteSpace(_coordinator.Settings.AgentToken))
         {
             _coordinator.StartHeartbeatLoop(30);

@@ -69,8 +69,7 @@ public sealed class PublishSessionSupervisor
                     return outputUrl;
                 }
 
-                var summary = GetRecentOutputSummary();
-                failures.Add($"{host}: {summary}".Trim());
+                failures.Add($"{host}: {GetRecentOutputSummary()}".Trim());
                 DisposePublishProcess();
             }
             catch (Exception exception) when (exception is not OperationCanceledException)
